@@ -32,6 +32,17 @@ public class DownloadTests : IDisposable
     }
 
     [Fact]
+    public void ResumeFromAServerThatIgnoresRangeKeepsTheFileWhole()
+    {
+        byte[] zip = ServePack(null);
+        File.WriteAllBytes(Path.Combine(dest, "pack.zip"), zip[..(zip.Length / 2)]);
+        server.IgnoreRange = true;
+
+        Assert.Equal("unzip True", Run("pack.zip", "pack.md5"));
+        Assert.Equal(zip, File.ReadAllBytes(Path.Combine(dest, "pack.zip")));
+    }
+
+    [Fact]
     public void WrongMd5OrMissingFileEndsTheRunAtItsStage()
     {
         ServePack("00000000000000000000000000000000");

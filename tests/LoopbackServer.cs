@@ -7,7 +7,7 @@ using System.Threading;
 
 /// <summary>
 /// Serves the files a test writes into Folder over HTTP on 127.0.0.1, honouring "Range: bytes=N-"
-/// with a 206, and counts the requests and the bytes sent for each file.
+/// with a 206 unless IgnoreRange is set, and counts the requests and the bytes sent for each file.
 /// </summary>
 public class LoopbackServer : IDisposable
 {
@@ -17,6 +17,7 @@ public class LoopbackServer : IDisposable
 
     public string Folder = Directory.CreateTempSubdirectory().FullName;
     public string Url;
+    public bool IgnoreRange;
 
     public LoopbackServer()
     {
@@ -89,7 +90,7 @@ public class LoopbackServer : IDisposable
             byte[] data = File.ReadAllBytes(file);
             int from = 0;
             string range = ctx.Request.Headers["Range"];
-            if (range != null)
+            if (range != null && !IgnoreRange)
             {
                 from = int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
                 ctx.Response.StatusCode = 206;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -49,10 +50,19 @@ namespace Welvavex.Base.Util
                 using (HttpResponseMessage resp = client.Send(req, HttpCompletionOption.ResponseHeadersRead, cancel.Token))
                 using (Stream stream = resp.EnsureSuccessStatusCode().Content.ReadAsStream(cancel.Token))
                 {
+                    // A server that ignores Range sends the whole file, so the bytes already on
+                    // disk are skipped.
+                    int skip = resp.StatusCode == HttpStatusCode.PartialContent ? 0 : existSize;
                     byte[] buffer = new byte[64 * 1024];
                     int len;
                     while ((len = stream.Read(buffer, 0, buffer.Length)) > 0)
                     {
+                        int skipped = Math.Min(skip, len);
+                        skip -= skipped;
+                        len -= skipped;
+                        if (len == 0)
+                            continue;
+                        Buffer.BlockCopy(buffer, skipped, buffer, 0, len);
                         lock (callbackLock)
                         {
                             cancel.Token.ThrowIfCancellationRequested();
