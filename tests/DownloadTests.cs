@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 using Welvavex.Base.Res.Imple;
 using Xunit;
@@ -10,6 +11,7 @@ public class DownloadTests : IDisposable
 {
     private LoopbackServer server = new LoopbackServer();
     private string dest = Directory.CreateTempSubdirectory().FullName;
+    private bool intoFolder;
 
     public void Dispose()
     {
@@ -40,6 +42,34 @@ public class DownloadTests : IDisposable
 
         Assert.Equal("unzip True", Run("pack.zip", "pack.md5"));
         Assert.Equal(zip, File.ReadAllBytes(Path.Combine(dest, "pack.zip")));
+    }
+
+    [Fact]
+    public void DestinationEndingInASeparatorTakesTheFileNameFromTheUrl()
+    {
+        byte[] zip = ServePack(null);
+        intoFolder = true;
+
+        Assert.Equal("unzip True", Run("pack.zip", "pack.md5"));
+        Assert.Equal(zip, File.ReadAllBytes(Path.Combine(dest, "pack.zip")));
+        Assert.Equal("unzip True", Run("pack.zip", "pack.md5"));
+        Assert.Equal(1, server.Requests("pack.zip"));
+    }
+
+    [Fact]
+    public void ShutdownWhileDownloadingStopsTheDownload()
+    {
+        ServePack(null);
+        server.Delay = 300;
+        DownMgr downMgr = new DownMgr();
+        downMgr.AddDownloadURL(server.Url + "/pack.zip", Path.Combine(dest, "pack.zip"), true);
+        downMgr.SetDowningHandler((string stage, int count) => { });
+        downMgr.SetSpeedHandler((int bytes) => { });
+        downMgr.Start((string stage, bool succ) => { });
+        downMgr.Shutdown();
+
+        Thread.Sleep(700);
+        Assert.False(File.Exists(Path.Combine(dest, "pack.zip")));
     }
 
     [Fact]
@@ -76,7 +106,7 @@ public class DownloadTests : IDisposable
     {
         DownMgr downMgr = new DownMgr();
         foreach (string name in names)
-            downMgr.AddDownloadURL(server.Url + "/" + name, Path.Combine(dest, name), true);
+            downMgr.AddDownloadURL(server.Url + "/" + name, intoFolder ? dest + Path.DirectorySeparatorChar : Path.Combine(dest, name), true);
         downMgr.SetDowningHandler((string stage, int count) => { });
         downMgr.SetSpeedHandler((int bytes) => { });
 

@@ -7,7 +7,8 @@ using System.Threading;
 
 /// <summary>
 /// Serves the files a test writes into Folder over HTTP on 127.0.0.1, honouring "Range: bytes=N-"
-/// with a 206 unless IgnoreRange is set, and counts the requests and the bytes sent for each file.
+/// with a 206 unless IgnoreRange is set, waits Delay ms before each file, and counts the requests
+/// and the bytes sent for each file.
 /// </summary>
 public class LoopbackServer : IDisposable
 {
@@ -18,6 +19,7 @@ public class LoopbackServer : IDisposable
     public string Folder = Directory.CreateTempSubdirectory().FullName;
     public string Url;
     public bool IgnoreRange;
+    public int Delay;
 
     public LoopbackServer()
     {
@@ -87,6 +89,7 @@ public class LoopbackServer : IDisposable
                 continue;
             }
 
+            Thread.Sleep(Delay);
             byte[] data = File.ReadAllBytes(file);
             int from = 0;
             string range = ctx.Request.Headers["Range"];

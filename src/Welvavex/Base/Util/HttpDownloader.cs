@@ -36,7 +36,10 @@ namespace Welvavex.Base.Util
         /// </summary>
         public void Destroy()
         {
-            cancel.Cancel();
+            lock (callbackLock)
+            {
+                cancel.Cancel();
+            }
         }
 
         private void Run(int existSize)

@@ -95,6 +95,8 @@ namespace Welvavex.Base.Res.Imple
             speedHandler = null;
 
             downFinCount = 0;
+            foreach (IDownloader d in downer)
+                d.Destroy();
             downer.Clear();
             mDownLoadDataList.Clear();
             bytesPerSec = 0;
@@ -160,6 +162,10 @@ namespace Welvavex.Base.Res.Imple
         {
             downAllDoneCB = finCB;
 
+            // Reports bytes received every 1000 ms, then resets the count; started before the
+            // loop, since flagged files can end the stage inside it.
+            downSpeedTimer = new Timer(SpeedTimer, null, 0, 1000);
+
             IDownloader dler = null;
             DownLoadData data = null;
             for (int i = 0, imax = mDownLoadDataList.Count; i < imax; i++)
@@ -167,11 +173,10 @@ namespace Welvavex.Base.Res.Imple
                 data = mDownLoadDataList[i];
 
                 string filePath = data.resFilePath;
-                // A destination ending in a separator takes its file name from the uri, but only
-                // for the flag and resume size checks.
+                // A destination ending in a separator takes its file name from the uri.
                 if (Path.GetFileName(filePath) == string.Empty)
                 {
-                    filePath = data.resFilePath + Path.GetFileName(data.uri);
+                    filePath = data.resFilePath = data.resFilePath + Path.GetFileName(data.uri);
                 }
 
 
@@ -199,9 +204,6 @@ namespace Welvavex.Base.Res.Imple
                 dler.Start(exsitSize);
 
             }
-
-            // Reports bytes received every 1000 ms, then resets the count.
-            downSpeedTimer = new Timer(SpeedTimer, null, 0, 1000);
         }
 
         private void DownBytesCB(byte[] bytes, int len, object userData)
@@ -213,7 +215,7 @@ namespace Welvavex.Base.Res.Imple
                 fs.Write(bytes, 0, len);
             }
 
-            bytesPerSec += len;
+            Interlocked.Add(ref bytesPerSec, len);
         }
 
         private void DownOneFinCB(bool succ, object userData)
@@ -234,7 +236,7 @@ namespace Welvavex.Base.Res.Imple
 
             downFinCount++;
             Logger.LogMsg("DownOneFinCB " + Path.GetFileName(data.uri) + " succ=" + succ + downFinCount + "/" + mDownLoadDataList.Count);
-            downingHandler("down", mDownLoadDataList.Count);
+            downingHandler("down", downFinCount);
 
             // All files, including ones skipped by their flag, must report before the next stage
             // begins.
@@ -246,8 +248,10 @@ namespace Welvavex.Base.Res.Imple
 
         private void SpeedTimer(object state)
         {
-            speedHandler(bytesPerSec);
-            bytesPerSec = 0;
+            // A callback already under way when Shutdown drops the handler reports nothing.
+            Void_Int handler = speedHandler;
+            if (handler != null)
+                handler(Interlocked.Exchange(ref bytesPerSec, 0));
         }
 
         private void OnDownAllDone(bool succ)
@@ -347,7 +351,7 @@ namespace Welvavex.Base.Res.Imple
                 // The first failure stays; the other archives are still unpacked.
                 if (isAllDone) isAllDone = isSucc;
                 curDone++;
-                downingHandler("decompress", mDownLoadDataList.Count);
+                downingHandler("decompress", curDone);
             }
 
 

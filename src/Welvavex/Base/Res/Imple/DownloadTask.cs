@@ -71,6 +71,7 @@ namespace Welvavex.Base.Res.Imple {
             {
                 ReqWWW();
                 timer = 0;
+                progress = 0;
                 Logger.LogWarning("dead link: " + name + ":" + www.url);
             }
             timer += Clock.GetInstance().SysDeltaTime;

@@ -61,9 +61,10 @@ namespace Welvavex.Base.Res.Imple {
         /// </summary>
         internal virtual void Invoke(params object[] args)
         {
-            if (weakRef == null || weakRef.Target == null)
+            object target = weakRef == null ? null : weakRef.Target;
+            if (target == null)
                 return;
-            method.Invoke(weakRef.Target, args);
+            method.Invoke(target, args);
         }
 
         protected void Init(object target, MethodInfo info)
