@@ -128,7 +128,7 @@ namespace Welvavex.Base.Res.Imple
             {
                 if (!succ_down)
                 {
-                    OnAllComlete("down", succ_down);
+                    OnAllComplete("down", succ_down);
                 }
                 else
                 {
@@ -136,13 +136,13 @@ namespace Welvavex.Base.Res.Imple
                     {
                         if (!succ_md5)
                         {
-                            OnAllComlete("md5", succ_md5);
+                            OnAllComplete("md5", succ_md5);
                         }
                         else
                         {
                             StartUnzip((bool succ_unzip) =>
                             {
-                                OnAllComlete("unzip", succ_unzip);
+                                OnAllComplete("unzip", succ_unzip);
                             });
                         }
                     });
@@ -150,7 +150,7 @@ namespace Welvavex.Base.Res.Imple
             });
         }
 
-        private void OnAllComlete(string step, bool succ)
+        private void OnAllComplete(string step, bool succ)
         {
             if (completedHandler != null)
             {
@@ -187,13 +187,13 @@ namespace Welvavex.Base.Res.Imple
                     continue;
                 }
 
-                int exsitSize = 0;
+                int existSize = 0;
                 if (File.Exists(filePath))
                 {
                     FileInfo fileinfo = new FileInfo(filePath);
                     // The size already on disk is where the download resumes; the cast to int
                     // limits this to files under 2 GB.
-                    exsitSize = (int)fileinfo.Length;
+                    existSize = (int)fileinfo.Length;
                 }
 
                 downer.Add(dler = IDownloaderFact.Create());
@@ -201,7 +201,7 @@ namespace Welvavex.Base.Res.Imple
                 dler.finCB = DownOneFinCB;
                 dler.downBytesCB = DownBytesCB;
                 dler.userData = data;
-                dler.Start(exsitSize);
+                dler.Start(existSize);
 
             }
         }
@@ -306,10 +306,10 @@ namespace Welvavex.Base.Res.Imple
             {
 
                 MD5 md5 = MD5.Create();
-                byte[] fileModelBytes = File.ReadAllBytes(data.resFilePath);
+                byte[] fileBytes = File.ReadAllBytes(data.resFilePath);
                 if (data.isNeedMD5Hash)
                 {
-                    byte[] hash = md5.ComputeHash(fileModelBytes);
+                    byte[] hash = md5.ComputeHash(fileBytes);
                     data.md5Hash = BitConverter.ToString(hash);
                     // Gives the 32-character lowercase hex form, to match the text in the .md5
                     // file.
