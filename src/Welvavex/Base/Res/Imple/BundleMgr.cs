@@ -197,8 +197,8 @@ namespace Welvavex.Base.Res.Imple {
                                 loadingMap[name].Add(b);
                             }
                         }
-                        foreach (BundleLoadListener bb in waitMap[name])
-                            funcMap[name].Add(bb);
+                        foreach (BundleLoadListener l in waitMap[name])
+                            funcMap[name].Add(l);
                     }
                     else
                     {
@@ -219,10 +219,10 @@ namespace Welvavex.Base.Res.Imple {
         /// </summary>
         private List<string> GetRemoteBundles(string name)
         {
-            string[] b0 = DepMap.GetDepBundles(name);
+            string[] depBundles = DepMap.GetDepBundles(name);
             List<string> bundles = new List<string>();
-            if (b0 != null)
-                bundles = new List<string>(b0);
+            if (depBundles != null)
+                bundles = new List<string>(depBundles);
             // The bundle itself is always checked along with its dependencies.
             bundles.Add(name);
             
