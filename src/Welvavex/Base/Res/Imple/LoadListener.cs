@@ -69,8 +69,7 @@ namespace Welvavex.Base.Res.Imple {
 
         protected void Init(object target, MethodInfo info)
         {
-            bool okay = CheckParam(info);
-            if (!okay)
+            if (!CheckParam(info))
                 return;
 
             method = info;
